@@ -55,8 +55,7 @@ namespace InstallerCustomActions.CustomActionRunners
             }
             catch (Exception ex)
             {
-                // nameof(T) yields the literal "T", not the concrete type name.
-                writeToErrorLog($"Problem deserializing data for {nameof(T)} with exception: {ex}");
+                writeToErrorLog($"Problem deserializing data for {typeof(T).Name} with exception: {ex}");
             }
 
             return null;
