@@ -32,16 +32,23 @@ namespace InstallerCustomActions.Tests
         [Fact]
         public void GenerateRsaKeyPairOffADomainControllerMakesNoKey()
         {
-            Assert.Equal(ActionResult.Success, Run(CustomActions.GenerateRsaKeyPair));
-
-            var existingKey = new CspParameters
+            var key = new CspParameters
             {
                 ProviderType = 1,
                 ProviderName = "Microsoft Strong Cryptographic Provider",
                 KeyContainerName = Constants.RsaKeyProperties.PrivateKeyContainerName,
-                Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey,
+                Flags = CspProviderFlags.UseMachineKeyStore,
             };
-            Assert.Throws<CryptographicException>(() => new RSACryptoServiceProvider(existingKey));
+            // Not persisting the key deletes the container, so the test starts without one.
+            using (var provider = new RSACryptoServiceProvider(key))
+            {
+                provider.PersistKeyInCsp = false;
+            }
+
+            Assert.Equal(ActionResult.Success, Run(CustomActions.GenerateRsaKeyPair));
+
+            key.Flags |= CspProviderFlags.UseExistingKey;
+            Assert.Throws<CryptographicException>(() => new RSACryptoServiceProvider(key));
         }
 
         [Fact]
