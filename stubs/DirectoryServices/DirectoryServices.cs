@@ -14,7 +14,6 @@ namespace System.DirectoryServices
     public class DirectoryEntry : IDisposable
     {
         internal const string Protocol = "LDAP://";
-        private readonly string distinguishedName;
         private PropertyCollection properties;
 
         /// <summary>
@@ -23,14 +22,16 @@ namespace System.DirectoryServices
         public DirectoryEntry(string path)
         {
             Path = path;
-            distinguishedName = path.Substring(Protocol.Length).Replace(@"\/", "/");
-            if (string.Equals(distinguishedName, "rootDSE", StringComparison.OrdinalIgnoreCase))
+            DistinguishedName = path.Substring(Protocol.Length).Replace(@"\/", "/");
+            if (string.Equals(DistinguishedName, "rootDSE", StringComparison.OrdinalIgnoreCase))
             {
-                distinguishedName = string.Empty;
+                DistinguishedName = string.Empty;
             }
         }
 
         public string Path { get; }
+
+        internal string DistinguishedName { get; }
 
         /// <summary>
         /// Read once, on first use. As in Active Directory, "name" holds the value of the entry's RDN.
@@ -41,13 +42,13 @@ namespace System.DirectoryServices
             {
                 if (properties == null)
                 {
-                    var entry = Ldap(connection => connection.Read(distinguishedName));
+                    var entry = Ldap(connection => connection.Read(DistinguishedName));
                     properties = new PropertyCollection();
                     foreach (LdapAttribute attribute in entry.getAttributeSet())
                     {
                         properties.Add(attribute.Name, attribute.StringValueArray);
                     }
-                    var rdnValues = LdapDN.explodeDN(distinguishedName, true);
+                    var rdnValues = LdapDN.explodeDN(DistinguishedName, true);
                     if (rdnValues.Length > 0)
                     {
                         properties.Add("name", new[] { rdnValues[0] });
@@ -60,7 +61,7 @@ namespace System.DirectoryServices
         public DirectoryEntries Children => new DirectoryEntries(this);
 
         public DirectoryEntry Parent =>
-            new DirectoryEntry(Protocol + string.Join(",", LdapDN.explodeDN(distinguishedName, false).Skip(1).Select(LdapDN.escapeRDN)));
+            new DirectoryEntry(Protocol + string.Join(",", LdapDN.explodeDN(DistinguishedName, false).Skip(1).Select(LdapDN.escapeRDN)));
 
         /// <summary>
         /// Nothing is queued: properties are never written through this stand-in, and Children.Remove
@@ -77,7 +78,7 @@ namespace System.DirectoryServices
         {
             try
             {
-                Ldap(connection => connection.Read(new DirectoryEntry(path).distinguishedName));
+                Ldap(connection => connection.Read(new DirectoryEntry(path).DistinguishedName));
                 return true;
             }
             catch (DirectoryServicesCOMException ex) when ((ex.InnerException as LdapException)?.ResultCode == LdapException.NO_SUCH_OBJECT)
@@ -92,8 +93,6 @@ namespace System.DirectoryServices
         public void Dispose()
         {
         }
-
-        internal string DistinguishedName => distinguishedName;
 
         /// <summary>
         /// Runs one operation on a new anonymous connection; LDAP errors become
