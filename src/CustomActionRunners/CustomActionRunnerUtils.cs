@@ -70,12 +70,17 @@ namespace InstallerCustomActions.CustomActionRunners
             ManagementScope scope = new ManagementScope(@"\\.\root\cimv2");
             scope.Connect();
             ObjectQuery selectQuery = new ObjectQuery("SELECT ProductType FROM Win32_OperatingSystem");
-            var searcher = new ManagementObjectSearcher(scope, selectQuery);
-            foreach (var o in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher(scope, selectQuery))
+            using (var results = searcher.Get())
             {
-                var manu = (ManagementObject) o;
-                productTypeValue = int.Parse(manu["ProductType"].ToString());
-                break;
+                foreach (var o in results)
+                {
+                    using (var manu = (ManagementObject) o)
+                    {
+                        productTypeValue = int.Parse(manu["ProductType"].ToString());
+                    }
+                    break;
+                }
             }
 
             // 2 is Domain Controller

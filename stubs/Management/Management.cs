@@ -31,7 +31,7 @@ namespace System.Management
         public string QueryString { get; }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ObjectQuery query;
 
@@ -58,13 +58,26 @@ namespace System.Management
             }
             return instances;
         }
+
+        /// <summary>
+        /// Holds no WMI handle: there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        /// <summary>
+        /// Holds no WMI handle: there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly string property;
         private readonly object value;
@@ -88,6 +101,13 @@ namespace System.Management
                 }
                 return value;
             }
+        }
+
+        /// <summary>
+        /// Holds no WMI handle: there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

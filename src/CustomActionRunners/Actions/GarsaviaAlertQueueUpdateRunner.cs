@@ -87,10 +87,9 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
             Version parsedVersion;
             if (Version.TryParse(existingAppVersion, out parsedVersion))
             {
-                // Both parts are tested separately, so 3.4 and 2.1 qualify but 2.7 and 3.5 do not;
-                // the default 0.0.0 also qualifies.
-                return parsedVersion.Major <= 3
-                       && parsedVersion.Minor < 5;
+                // Any version below 3.5 qualifies, so 3.4, 2.7 and 2.1 do but 3.5 does not; the
+                // default 0.0.0 also qualifies.
+                return parsedVersion < new Version(3, 5);
             }
 
             // An unparsable version string skips the update.

@@ -101,16 +101,21 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
 
                     foreach (var child in directoryEntries)
                     {
-                        DeleteContainer(child.Path, writeToErrorLog);
+                        using (child)
+                        {
+                            DeleteContainer(child.Path, writeToErrorLog);
+                        }
                     }
                 }
 
                 // A fresh entry is bound for the delete, after the children are gone.
                 using (DirectoryEntry de = new DirectoryEntry(EscapeDistinguishedName(path)))
                 {
-                    var p = de.Parent;
-                    p.Children.Remove(de);
-                    p.CommitChanges();
+                    using (var p = de.Parent)
+                    {
+                        p.Children.Remove(de);
+                        p.CommitChanges();
+                    }
                 }
             }
             catch (Exception e)
@@ -133,8 +138,9 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
                 // the shared GarsaviaClient container is removed.
                 foreach (var child in de.Children)
                 {
-                    if (child is DirectoryEntry)
+                    if (child is DirectoryEntry childEntry)
                     {
+                        childEntry.Dispose();
                         foundChild = true;
                         break;
                     }

@@ -14,12 +14,17 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             var scope = new ManagementScope(@"\\.\root\cimv2");
             scope.Connect();
             ObjectQuery selectQuery = new ObjectQuery("SELECT PartOfDomain FROM Win32_ComputerSystem");
-            var searcher = new ManagementObjectSearcher(scope, selectQuery);
-            foreach (var o in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher(scope, selectQuery))
+            using (var results = searcher.Get())
             {
-                var manu = (ManagementObject)o;
-                isDomainJoined = (bool)manu["PartOfDomain"];
-                break;
+                foreach (var o in results)
+                {
+                    using (var manu = (ManagementObject)o)
+                    {
+                        isDomainJoined = (bool)manu["PartOfDomain"];
+                    }
+                    break;
+                }
             }
 
             return isDomainJoined;
