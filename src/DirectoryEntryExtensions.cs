@@ -15,7 +15,7 @@ namespace InstallerCustomActions
         {
             try
             {
-                string payload = entry.Properties["url"]?.Value?.ToString() ?? string.Empty;
+                string payload = entry.Properties[Constants.AdAttribNames.Url]?.Value?.ToString() ?? string.Empty;
                 return CustomActionRunnerUtils.DeserializeObject<T>(Encoding.UTF8.GetBytes(payload), writeToErrorLog);
             }
             catch (Exception ex)

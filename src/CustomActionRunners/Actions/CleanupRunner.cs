@@ -14,9 +14,9 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
         public static void PerformCleanupObsoleteLogs(string productName)
         {
             // get the previously installed version
-            RegistryKey upgradesKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Garsavia\Upgrades",
+            RegistryKey upgradesKey = Registry.LocalMachine.CreateSubKey(Constants.GarsaviaUpgradesNodeName,
                 RegistryKeyPermissionCheck.ReadWriteSubTree);
-            string upgradeFromVersion = upgradesKey?.GetValue(productName, "0.0.0").ToString() ?? "0.0.0";
+            string upgradeFromVersion = upgradesKey?.GetValue(productName, Constants.DefaultVersion).ToString() ?? Constants.DefaultVersion;
             upgradesKey?.Close();
 
             // int.Parse throws on any part that is not a number, so a stored value such as

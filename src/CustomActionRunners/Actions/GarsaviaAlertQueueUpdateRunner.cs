@@ -73,14 +73,13 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
                 return false;
             }
 
-            const string upgradesSrcPath = @"SOFTWARE\Garsavia\Upgrades";
             RegistryKey upgradeTallySoftwareKey = Registry.LocalMachine.CreateSubKey(
-                upgradesSrcPath,
+                Constants.GarsaviaUpgradesNodeName,
                 RegistryKeyPermissionCheck.ReadWriteSubTree, 
                 RegistryOptions.None
             );
 
-            var existingAppVersion = upgradeTallySoftwareKey?.GetValue(AppTitle, "0.0.0").ToString() ?? "0.0.0";
+            var existingAppVersion = upgradeTallySoftwareKey?.GetValue(AppTitle, Constants.DefaultVersion).ToString() ?? Constants.DefaultVersion;
 
             upgradeTallySoftwareKey?.Close();
 

@@ -25,11 +25,11 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
             {
                 try
                 {
-                    var val = subKey.GetValue("MachineId", string.Empty).ToString();
+                    var val = subKey.GetValue(Constants.MachineIdValueName, string.Empty).ToString();
                     if (string.IsNullOrWhiteSpace(val))
                     {
                         val = CreateCleanGuidString();
-                        subKey.SetValue("MachineId", val);
+                        subKey.SetValue(Constants.MachineIdValueName, val);
                     }
                 }
                 finally

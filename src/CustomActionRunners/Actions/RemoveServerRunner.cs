@@ -24,7 +24,7 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
                     RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
                 if (subKey != null)
                 {
-                    machineId = subKey.GetValue("MachineId", String.Empty).ToString();
+                    machineId = subKey.GetValue(Constants.MachineIdValueName, String.Empty).ToString();
                     subKey.Close();
                 }
             }

@@ -73,8 +73,8 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
             CspParameters args = new CspParameters
             {
                 ProviderType = 1, // PROV_RSA_FULL
-                ProviderName = "Microsoft Strong Cryptographic Provider",
-                KeyContainerName = "Garsavia-E635EBB4F6E94F7391651151CB5DA8EB",
+                ProviderName = Constants.RsaKeyProperties.ProviderName,
+                KeyContainerName = Constants.RsaKeyProperties.PrivateKeyContainerName,
                 Flags = CspProviderFlags.UseMachineKeyStore
             };
             // Without UseExistingKey, opening the container creates a new key when none is

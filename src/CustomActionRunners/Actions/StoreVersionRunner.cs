@@ -12,14 +12,14 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
         {
             // get the current product version
             RegistryKey productKey = Registry.LocalMachine.OpenSubKey(installNodeName);
-            string currentVersion = productKey?.GetValue("Version", "0.0.0").ToString() ?? "0.0.0";
+            string currentVersion = productKey?.GetValue(Constants.VersionValueName, Constants.DefaultVersion).ToString() ?? Constants.DefaultVersion;
             productKey?.Close();
 
             // make sure the upgrades key has been created
-            productKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Garsavia\Upgrades", true);
+            productKey = Registry.LocalMachine.OpenSubKey(Constants.GarsaviaUpgradesNodeName, true);
             if (productKey == null)
             {
-                productKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Garsavia\Upgrades");
+                productKey = Registry.LocalMachine.CreateSubKey(Constants.GarsaviaUpgradesNodeName);
             }
 
             // write the install version to the upgrades key

@@ -13,25 +13,25 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
         public static void PerformCheckUpgrade(string productName, string installNodeName, Func<string, DialogResult> showMessageBox)
         {
             // get the previously installed version
-            RegistryKey upgradesKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Garsavia\Upgrades",
+            RegistryKey upgradesKey = Registry.LocalMachine.CreateSubKey(Constants.GarsaviaUpgradesNodeName,
                 RegistryKeyPermissionCheck.ReadWriteSubTree);
-            string upgradeFromVersion = upgradesKey?.GetValue(productName, "0.0.0").ToString() ?? "0.0.0";
+            string upgradeFromVersion = upgradesKey?.GetValue(productName, Constants.DefaultVersion).ToString() ?? Constants.DefaultVersion;
             upgradesKey?.Close();
 
             // get the current product version
             RegistryKey productKey = Registry.LocalMachine.OpenSubKey(installNodeName);
-            string currentVersion = productKey?.GetValue("Version", "0.0.0").ToString() ?? "0.0.0";
+            string currentVersion = productKey?.GetValue(Constants.VersionValueName, Constants.DefaultVersion).ToString() ?? Constants.DefaultVersion;
             productKey?.Close();
 
             // delete the Upgrades key
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Garsavia\Upgrades");
+            Registry.LocalMachine.DeleteSubKeyTree(Constants.GarsaviaUpgradesNodeName);
 
             // The comparison is exact string equality, so "2.0.1" and "2.0.01" count as different
             // versions.
             if (!string.Equals(upgradeFromVersion,currentVersion))
             {
                 // version changed - see if we need to restart
-                if (string.Equals(upgradeFromVersion, "0.0.0") || string.Equals(currentVersion, "0.0.0"))
+                if (string.Equals(upgradeFromVersion, Constants.DefaultVersion) || string.Equals(currentVersion, Constants.DefaultVersion))
                 {
                     // if either is 0.0.0 then they're either downgrading or upgrading from before we could store the version (2.0.95)
                     if (CustomActionRunnerUtils.IsDomainController())

@@ -202,7 +202,7 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
                     RegistryRights.FullControl);
                 if (key != null)
                 {
-                    machineId = key.GetValue("MachineId", string.Empty).ToString();
+                    machineId = key.GetValue(Constants.MachineIdValueName, string.Empty).ToString();
                     key.Close();
                 }
             }
@@ -260,7 +260,7 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             writeToErrorLog("Enter GetDelegateIdFromGlobalSettings");
             try
             {
-                int globalSettingId = -1;
+                int globalSettingId = Constants.MissingSchemaVersion;
                 string globalSettingsJson = null;
                 var path = LdapQueryPaths.GlobalSettingsContainerPath(namingContext);
                 if (DirectoryEntry.Exists(path))
@@ -273,12 +273,12 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
                             {
                                 using (child)
                                 {
-                                    var nameProp = child.Properties["name"]?.Value?.ToString();
-                                    var id = !string.IsNullOrWhiteSpace(nameProp) ? int.Parse(nameProp) : -1;
+                                    var nameProp = child.Properties[Constants.AdAttribNames.Name]?.Value?.ToString();
+                                    var id = !string.IsNullOrWhiteSpace(nameProp) ? int.Parse(nameProp) : Constants.MissingSchemaVersion;
                                     if (id > globalSettingId)
                                     {
                                         globalSettingId = id;
-                                        globalSettingsJson = child.Properties["url"]?.Value?.ToString();
+                                        globalSettingsJson = child.Properties[Constants.AdAttribNames.Url]?.Value?.ToString();
                                     }
                                 }
                             }
@@ -305,7 +305,7 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
                 {
                     using (var entry = new DirectoryEntry(path))
                     {
-                        garsaviaJson = entry.Properties["url"]?.Value?.ToString();
+                        garsaviaJson = entry.Properties[Constants.AdAttribNames.Url]?.Value?.ToString();
                     }
                 }
                 return GetDelegateIdFromJson(garsaviaJson, writeToErrorLog);
@@ -328,7 +328,7 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
                 {
                     using (var entry = new DirectoryEntry(path))
                     {
-                        pwPingJson = entry.Properties["url"]?.Value?.ToString();
+                        pwPingJson = entry.Properties[Constants.AdAttribNames.Url]?.Value?.ToString();
                     }
                 }
                 return GetDelegateIdFromJson(pwPingJson, writeToErrorLog);

@@ -180,7 +180,7 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             writeToErrorLog("Enter GetDelegateIdFromGlobalSettings");
             try
             {
-                int highestVersion = -1;
+                int highestVersion = Constants.MissingSchemaVersion;
                 string highestVersionGlobalSettingsJson = null;
 
                 const string globalSettingsEntryPath = @"LDAP://CN=GlobalSettings,CN=Garsavia,CN=System,";
@@ -198,7 +198,7 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
                                     var nameAttrib = settingsEntry.Properties[Constants.AdAttribNames.Name]?.Value?.ToString();
                                     // A non-numeric name throws, which is caught below and yields
                                     // null, so the next source is tried.
-                                    var settingsVersion = string.IsNullOrWhiteSpace(nameAttrib) ? -1 : int.Parse(nameAttrib);
+                                    var settingsVersion = string.IsNullOrWhiteSpace(nameAttrib) ? Constants.MissingSchemaVersion : int.Parse(nameAttrib);
                                     // Strict greater-than keeps the first child seen when names
                                     // repeat.
                                     if (settingsVersion > highestVersion)
