@@ -49,8 +49,7 @@ namespace InstallerCustomActions.CustomActionRunners
                 using (var ms = new System.IO.MemoryStream(jsonBytes))
                 {
                     DataContractJsonSerializer s = new DataContractJsonSerializer(typeof(T), jsonSerializerSettings);
-                    var responseObject = s.ReadObject(ms) as T;
-                    return responseObject;
+                    return s.ReadObject(ms) as T;
                 }
             }
             catch (Exception ex)

@@ -48,7 +48,7 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
 
                 // The encrypt call makes the provider generate the key pair, so it gets stored in
                 // the container.
-                byte[] encryptedData = provider.Encrypt(Encoding.UTF8.GetBytes("DummyValue"), true);
+                provider.Encrypt(Encoding.UTF8.GetBytes("DummyValue"), true);
             }
         }
 

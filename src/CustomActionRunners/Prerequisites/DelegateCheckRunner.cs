@@ -350,8 +350,7 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             writeToErrorLog("Enter GetDelegateIdFromJson");
             if (!string.IsNullOrWhiteSpace(json))
             {
-                var encoding = Encoding.UTF8;
-                var payloadBytes = encoding.GetBytes(json);
+                var payloadBytes = Encoding.UTF8.GetBytes(json);
                 var settings = CustomActionRunnerUtils.DeserializeObject<GarsaviaVersionedSettings>(payloadBytes, writeToErrorLog);
 
                 // The payload is deserialized twice: first only to read Version, then into the

@@ -294,20 +294,15 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
                 {
                     case 0:
                     case 1:
-                        var sharedSettingsV1 = CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV1>(jsonBytes, writeToErrorLog);
-                        return sharedSettingsV1?.primeServerMachineId;
+                        return CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV1>(jsonBytes, writeToErrorLog)?.primeServerMachineId;
                     case 2:
-                        var sharedSettingsV2 = CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV2>(jsonBytes, writeToErrorLog);
-                        return sharedSettingsV2?.PasswordMonitoring?.PrimeServerMachineId;
+                        return CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV2>(jsonBytes, writeToErrorLog)?.PasswordMonitoring?.PrimeServerMachineId;
                     case 3:
-                        var sharedSettingsV3 = CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV3>(jsonBytes, writeToErrorLog);
-                        return sharedSettingsV3?.PasswordMonitoring?.DelegateServerMachineId;
+                        return CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV3>(jsonBytes, writeToErrorLog)?.PasswordMonitoring?.DelegateServerMachineId;
                     case 4:
-                        var sharedSettingsV4 = CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV4>(jsonBytes, writeToErrorLog);
-                        return sharedSettingsV4?.PasswordMonitoring?.DelegateServerMachineId;
+                        return CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV4>(jsonBytes, writeToErrorLog)?.PasswordMonitoring?.DelegateServerMachineId;
                     case 5:
-                        var sharedSettingsV5 = CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV5>(jsonBytes, writeToErrorLog);
-                        return sharedSettingsV5?.General?.DelegateServerMachineId;
+                        return CustomActionRunnerUtils.DeserializeObject<Models.PartialSharedSettingsV5>(jsonBytes, writeToErrorLog)?.General?.DelegateServerMachineId;
                     default:
                         // Unknown newer schemas throw; GetCurrentDelegateMachineId catches nothing
                         // from the source methods, which already catch this, so the next source is
