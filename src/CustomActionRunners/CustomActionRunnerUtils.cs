@@ -48,8 +48,8 @@ namespace InstallerCustomActions.CustomActionRunners
                 DataContractJsonSerializerSettings jsonSerializerSettings = new DataContractJsonSerializerSettings();
                 using (var ms = new System.IO.MemoryStream(jsonBytes))
                 {
-                    DataContractJsonSerializer s = new DataContractJsonSerializer(typeof(T), jsonSerializerSettings);
-                    return s.ReadObject(ms) as T;
+                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T), jsonSerializerSettings);
+                    return serializer.ReadObject(ms) as T;
                 }
             }
             catch (Exception ex)
@@ -74,9 +74,9 @@ namespace InstallerCustomActions.CustomActionRunners
             {
                 foreach (var o in results)
                 {
-                    using (var manu = (ManagementObject) o)
+                    using (var operatingSystem = (ManagementObject) o)
                     {
-                        productTypeValue = int.Parse(manu["ProductType"].ToString());
+                        productTypeValue = int.Parse(operatingSystem["ProductType"].ToString());
                     }
                     break;
                 }

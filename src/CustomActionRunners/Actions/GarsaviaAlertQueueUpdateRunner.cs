@@ -73,15 +73,15 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
                 return false;
             }
 
-            RegistryKey upgradeTallySoftwareKey = Registry.LocalMachine.CreateSubKey(
+            RegistryKey upgradesKey = Registry.LocalMachine.CreateSubKey(
                 Constants.GarsaviaUpgradesNodeName,
                 RegistryKeyPermissionCheck.ReadWriteSubTree, 
                 RegistryOptions.None
             );
 
-            var existingAppVersion = upgradeTallySoftwareKey?.GetValue(AppTitle, Constants.DefaultVersion).ToString() ?? Constants.DefaultVersion;
+            var existingAppVersion = upgradesKey?.GetValue(AppTitle, Constants.DefaultVersion).ToString() ?? Constants.DefaultVersion;
 
-            upgradeTallySoftwareKey?.Close();
+            upgradesKey?.Close();
 
             Version parsedVersion;
             if (Version.TryParse(existingAppVersion, out parsedVersion))

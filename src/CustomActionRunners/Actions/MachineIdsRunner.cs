@@ -25,11 +25,11 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
             {
                 try
                 {
-                    var val = subKey.GetValue(Constants.MachineIdValueName, string.Empty).ToString();
-                    if (string.IsNullOrWhiteSpace(val))
+                    var machineId = subKey.GetValue(Constants.MachineIdValueName, string.Empty).ToString();
+                    if (string.IsNullOrWhiteSpace(machineId))
                     {
-                        val = CreateCleanGuidString();
-                        subKey.SetValue(Constants.MachineIdValueName, val);
+                        machineId = CreateCleanGuidString();
+                        subKey.SetValue(Constants.MachineIdValueName, machineId);
                     }
                 }
                 finally

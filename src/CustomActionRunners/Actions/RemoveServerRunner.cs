@@ -111,10 +111,10 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
                 // A fresh entry is bound for the delete, after the children are gone.
                 using (DirectoryEntry de = new DirectoryEntry(EscapeDistinguishedName(path)))
                 {
-                    using (var p = de.Parent)
+                    using (var parent = de.Parent)
                     {
-                        p.Children.Remove(de);
-                        p.CommitChanges();
+                        parent.Children.Remove(de);
+                        parent.CommitChanges();
                     }
                 }
             }

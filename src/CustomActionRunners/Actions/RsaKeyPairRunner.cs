@@ -25,10 +25,10 @@ namespace InstallerCustomActions.CustomActionRunners.Actions
                     PersistRsaKeyPair(args);
 
                     // Read the security from the key and add a new permission
-                    CspKeyContainerInfo containerSecurity = new CspKeyContainerInfo(args);
+                    CspKeyContainerInfo containerInfo = new CspKeyContainerInfo(args);
                     // The ACL read back from the persisted container is extended, not replaced, so
                     // existing entries stay.
-                    args.CryptoKeySecurity = containerSecurity.CryptoKeySecurity;
+                    args.CryptoKeySecurity = containerInfo.CryptoKeySecurity;
                     var rule = new CryptoKeyAccessRule(new NTAccount("System"),
                         CryptoKeyRights.GenericRead,
                         AccessControlType.Allow);

@@ -21,9 +21,9 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             Version.TryParse(versionString, out var installVersion);
             if (installVersion is null)
             {
-                var clientTypeLog = $"Unable to determine the version to be installed from versionString: {versionString}";
-                writeToErrorLog(clientTypeLog);
-                sessionLog(clientTypeLog);
+                var message = $"Unable to determine the version to be installed from versionString: {versionString}";
+                writeToErrorLog(message);
+                sessionLog(message);
                 return false;
             }
 

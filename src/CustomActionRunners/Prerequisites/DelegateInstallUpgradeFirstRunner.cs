@@ -323,12 +323,12 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             writeToErrorLog("Enter GetDelegateServer");
             // Check "CN=Servers,CN=Garsavia,CN=System,"
             const string primeServerEntryPath = "LDAP://CN={0},CN=Servers,CN=Garsavia,CN=System,";
-            string server = string.Format(primeServerEntryPath, delegateMachineId) + namingContext;
+            string primeServerFullPath = string.Format(primeServerEntryPath, delegateMachineId) + namingContext;
             Models.PartialGarsaviaAdServer delegateServerSettings;
             string primeServerJson;
-            if (DirectoryEntry.Exists(server))
+            if (DirectoryEntry.Exists(primeServerFullPath))
             {
-                using (DirectoryEntry primeServerEntry = new DirectoryEntry(server))
+                using (DirectoryEntry primeServerEntry = new DirectoryEntry(primeServerFullPath))
                 {
                     primeServerJson = primeServerEntry.Properties[Constants.AdAttribNames.Url]?.Value?.ToString() ?? string.Empty;
                     var delegateServerBytes = Encoding.UTF8.GetBytes(primeServerJson);

@@ -19,9 +19,9 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             {
                 foreach (var o in results)
                 {
-                    using (var manu = (ManagementObject)o)
+                    using (var computerSystem = (ManagementObject)o)
                     {
-                        isDomainJoined = (bool)manu["PartOfDomain"];
+                        isDomainJoined = (bool)computerSystem["PartOfDomain"];
                     }
                     break;
                 }
