@@ -74,7 +74,7 @@ namespace InstallerCustomActions.CustomActionRunners
             {
                 foreach (var o in results)
                 {
-                    using (var operatingSystem = (ManagementObject) o)
+                    using (var operatingSystem = o)
                     {
                         productTypeValue = int.Parse(operatingSystem["ProductType"].ToString());
                     }

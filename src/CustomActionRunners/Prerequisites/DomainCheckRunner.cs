@@ -19,7 +19,7 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             {
                 foreach (var o in results)
                 {
-                    using (var computerSystem = (ManagementObject)o)
+                    using (var computerSystem = o)
                     {
                         isDomainJoined = (bool)computerSystem["PartOfDomain"];
                     }
