@@ -72,9 +72,9 @@ namespace InstallerCustomActions.CustomActionRunners
             using (var searcher = new ManagementObjectSearcher(scope, selectQuery))
             using (var results = searcher.Get())
             {
-                foreach (var o in results)
+                foreach (var operatingSystem in results)
                 {
-                    using (var operatingSystem = o)
+                    using (operatingSystem)
                     {
                         productTypeValue = int.Parse(operatingSystem["ProductType"].ToString());
                     }

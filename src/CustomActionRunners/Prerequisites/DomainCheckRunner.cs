@@ -17,9 +17,9 @@ namespace InstallerCustomActions.CustomActionRunners.Prerequisites
             using (var searcher = new ManagementObjectSearcher(scope, selectQuery))
             using (var results = searcher.Get())
             {
-                foreach (var o in results)
+                foreach (var computerSystem in results)
                 {
-                    using (var computerSystem = o)
+                    using (computerSystem)
                     {
                         isDomainJoined = (bool)computerSystem["PartOfDomain"];
                     }
